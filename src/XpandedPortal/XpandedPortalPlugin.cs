@@ -11,7 +11,7 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using XpandedPortal.Configuration;
+using ValleRex.XpandedPortal.Configuration;
 
 namespace XpandedPortal
 {
@@ -93,8 +93,8 @@ namespace XpandedPortal
         private void OnDestroy()
         {
             // The null check covers an Awake that failed before the Harmony instance was made;
-            // UnpatchSelf removes only patches registered under this plugin id.
-            _harmony?.UnpatchSelf();
+            // UnpatchAll with its own id removes only patches registered under this plugin id.
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

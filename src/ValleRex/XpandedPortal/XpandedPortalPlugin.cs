@@ -87,8 +87,8 @@ namespace ValleRex.XpandedPortal
         private void OnDestroy()
         {
             // The null check covers the case where Awake failed before the Harmony instance was
-            // created. UnpatchSelf removes only patches registered under this plugin's id.
-            _harmony?.UnpatchSelf();
+            // created. UnpatchAll with its own id removes only patches registered under this plugin's id.
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using BepInEx.Configuration;
 using HarmonyLib;
 
-namespace XpandedPortal.Configuration;
+namespace ValleRex.XpandedPortal.Configuration;
 
 /// <summary>
 /// Each ConfigEntry property below is assigned once, by InitEntries through Bind. The private
@@ -604,7 +604,7 @@ public static class ModConfig
                 // A value that will not parse is logged and dropped. hasValue stays false, so the
                 // next legacy section may still supply a value, and the entry keeps what Bind gave
                 // it. The null-conditional call writes nothing when the plugin logger is unset.
-                XpandedPortalPlugin.Log?.LogWarning($"[ModConfig] Failed to migrate config '{legacySection}.{key}' -> '{newSection}.{key}': {ex.Message}");
+                global::XpandedPortal.XpandedPortalPlugin.Log?.LogWarning($"[ModConfig] Failed to migrate config '{legacySection}.{key}' -> '{newSection}.{key}': {ex.Message}");
             }
         }
 

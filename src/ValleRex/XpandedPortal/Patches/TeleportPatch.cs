@@ -756,7 +756,7 @@ namespace ValleRex.XpandedPortal.Patches
 
                 if (energyAvailable < cost)
                 {
-                    if (ModConfig.LowEnergyAction.Value == LowEnergyAction.BlockPortal)
+                    if (ModConfig.LowEnergyAction.Value == LowEnergyBehavior.RefuseTeleport)
                     {
                         // A cost above the pool's maximum can never be met by recharging, so this
                         // gets its own message instead of a wait time.
@@ -779,7 +779,7 @@ namespace ValleRex.XpandedPortal.Patches
                             return false;
                         }
                     }
-                    else // AllowWithOverdraft
+                    else // ExtendSickness
                     {
                         // Overdraft drains the whole remaining pool and turns the shortfall into
                         // extra sickness. For example, with a cost of 50 and 30 available, all 30
@@ -789,7 +789,7 @@ namespace ValleRex.XpandedPortal.Patches
                         overdraftSickness = EnergyManager.CalculateOverdraftExtraSickness(deficit);
                         if (ModConfig.LogPortalTeleports.Value)
                         {
-                            XpandedPortalPlugin.Log.LogInfo($"Portal [{__instance.GetText()}] overdrafted by {deficit:F1} energy. Sickness extended by {overdraftSickness:F0}s.");
+                            global::XpandedPortal.XpandedPortalPlugin.Log.LogInfo($"Portal [{__instance.GetText()}] overdrafted by {deficit:F1} energy. Sickness extended by {overdraftSickness:F0}s.");
                         }
                     }
                 }
@@ -798,7 +798,7 @@ namespace ValleRex.XpandedPortal.Patches
                     EnergyManager.ConsumeEnergy(__instance, cost, out float remainingEnergy);
                     if (ModConfig.LogPortalTeleports.Value)
                     {
-                        XpandedPortalPlugin.Log.LogInfo($"Portal [{__instance.GetText()}] consumed {cost:F1} energy ({costReason}). Remaining: {remainingEnergy:F1}/{maxEnergy:F1}");
+                        global::XpandedPortal.XpandedPortalPlugin.Log.LogInfo($"Portal [{__instance.GetText()}] consumed {cost:F1} energy ({costReason}). Remaining: {remainingEnergy:F1}/{maxEnergy:F1}");
                     }
                 }
 
@@ -810,7 +810,7 @@ namespace ValleRex.XpandedPortal.Patches
             if (ModConfig.LogPortalTeleports.Value && player != null)
             {
                 string tag = __instance.GetText();
-                XpandedPortalPlugin.Log.LogInfo("Player '" + player.GetPlayerName() + "' teleporting via portal [Tag: '" + tag + "']");
+                global::XpandedPortal.XpandedPortalPlugin.Log.LogInfo("Player '" + player.GetPlayerName() + "' teleporting via portal [Tag: '" + tag + "']");
             }
 
             // 4) Schedule teleportation sickness on arrival
@@ -928,7 +928,7 @@ namespace ValleRex.XpandedPortal.Patches
                     }
                     else
                     {
-                        if (cost > maxEnergy && ModConfig.LowEnergyAction.Value == LowEnergyAction.BlockPortal)
+                        if (cost > maxEnergy && ModConfig.LowEnergyAction.Value == LowEnergyBehavior.RefuseTeleport)
                         {
                             string capacityReason = EnergyManager.GetExceedsCapacityReason(player, __instance, maxEnergy);
                             __result += $"\n<color=#ff8080>Portal Energy: {currentEnergy:F0} / {maxEnergy:F0} (Cost: {cost:F0} - {capacityReason})</color>";
@@ -936,7 +936,7 @@ namespace ValleRex.XpandedPortal.Patches
                         else
                         {
                             float timeRemaining = EnergyManager.GetRechargeTimeRemaining(currentEnergy, cost, regenRate);
-                            if (ModConfig.LowEnergyAction.Value == LowEnergyAction.BlockPortal)
+                            if (ModConfig.LowEnergyAction.Value == LowEnergyBehavior.RefuseTeleport)
                             {
                                 __result += $"\n<color=#ff8080>Portal Recharging: {currentEnergy:F0} / {maxEnergy:F0} (Requires {cost:F0}, ready in ~{timeRemaining:F0}s)</color>";
                             }
