@@ -114,8 +114,6 @@ namespace BepInEx.Logging
 
         public void LogWarning(object data) => Log("Warning", data);
 
-        public void LogError(object data) => Log("Error", data);
-
         private void Log(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
     }
 }
