@@ -80,21 +80,16 @@ namespace UnityEngine
         /// <summary>
         /// Replaces the contents of dest with this renderer's properties.
         /// </summary>
-        public void GetPropertyBlock(MaterialPropertyBlock dest)
-        {
-            dest.m_colors.Clear();
-            foreach (KeyValuePair<int, Color> pair in m_block.m_colors)
-            {
-                dest.m_colors[pair.Key] = pair.Value;
-            }
-        }
+        public void GetPropertyBlock(MaterialPropertyBlock dest) => Copy(m_block, dest);
 
-        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        public void SetPropertyBlock(MaterialPropertyBlock properties) => Copy(properties, m_block);
+
+        private static void Copy(MaterialPropertyBlock from, MaterialPropertyBlock to)
         {
-            m_block.m_colors.Clear();
-            foreach (KeyValuePair<int, Color> pair in properties.m_colors)
+            to.m_colors.Clear();
+            foreach (KeyValuePair<int, Color> pair in from.m_colors)
             {
-                m_block.m_colors[pair.Key] = pair.Value;
+                to.m_colors[pair.Key] = pair.Value;
             }
         }
     }
