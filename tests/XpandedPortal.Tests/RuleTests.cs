@@ -1,3 +1,4 @@
+using System.IO;
 using ValleRex.XpandedPortal.Configuration;
 using ValleRex.XpandedPortal.Data;
 using ValleRex.XpandedPortal.Patches;
@@ -41,6 +42,17 @@ namespace XpandedPortal.Tests
                 Assert.False(TeleportPatch.CanTeleportItems(Player, false, out string why));
                 Assert.Equal(reason, why);
             }
+        }
+
+        [Fact]
+        public void NoTeleportInTheCfgDisablesWoodAndStonePortals()
+        {
+            Directory.CreateDirectory(ConfigFolder);
+            File.WriteAllText(Path.Combine(ConfigFolder, "com.vallerex.xpandedportal.cfg"),
+                "[04 - Item Restrictions]\nRestrictionTier = NoTeleport\nStoneRestrictionTier = NoTeleport\n");
+            Start();
+            AssertRefused(Pair(100f)[0], "Cannot teleport: Portals are disabled");
+            AssertRefused(Pair(100f, true, 1000f)[0], "Cannot teleport: Portals are disabled");
         }
 
         [Fact]

@@ -7,6 +7,8 @@ namespace ValleRex.XpandedPortal.Configuration;
 public enum ItemRestrictionTier
 {
     Disabled,
+    /// <summary>The name the RestrictionTier setting's description gives the Disabled tier.</summary>
+    NoTeleport = Disabled,
     Naked,
     EquippedOnly,
     EquipmentOnly,
