@@ -24,6 +24,8 @@ namespace XpandedPortal.Tests
 
         protected string ConfigFolder => Path.Combine(GameFolder, "BepInEx", "config");
 
+        protected string CurrentFile => Path.Combine(ConfigFolder, "com.vallerex.xpandedportal.cfg");
+
         protected string LastMessage => Player.m_messages.LastOrDefault();
 
         protected World Start()

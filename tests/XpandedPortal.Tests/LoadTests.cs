@@ -10,8 +10,6 @@ namespace XpandedPortal.Tests
     {
         private string LegacyFile => Path.Combine(ConfigFolder, "com.user.xpandedportal.cfg");
 
-        private string CurrentFile => Path.Combine(ConfigFolder, "com.vallerex.xpandedportal.cfg");
-
         private void WriteLegacy(string text)
         {
             Directory.CreateDirectory(ConfigFolder);

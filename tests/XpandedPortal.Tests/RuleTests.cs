@@ -48,7 +48,7 @@ namespace XpandedPortal.Tests
         public void NoTeleportInTheCfgDisablesWoodAndStonePortals()
         {
             Directory.CreateDirectory(ConfigFolder);
-            File.WriteAllText(Path.Combine(ConfigFolder, "com.vallerex.xpandedportal.cfg"),
+            File.WriteAllText(CurrentFile,
                 "[04 - Item Restrictions]\nRestrictionTier = NoTeleport\nStoneRestrictionTier = NoTeleport\n");
             Start();
             AssertRefused(Pair(100f)[0], "Cannot teleport: Portals are disabled");
