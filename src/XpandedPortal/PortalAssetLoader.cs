@@ -202,7 +202,8 @@ namespace XpandedPortal
             }
 
             // A decode failure is not cached, so the next call for this name repeats the whole
-            // search.
+            // search; the texture made for it is destroyed.
+            UnityEngine.Object.Destroy(tex);
             XpandedPortalPlugin.Log?.LogWarning($"[PortalAssetLoader] Texture2D.LoadImage failed for '{assetName}'.");
             return null;
         }

@@ -69,6 +69,9 @@ namespace XpandedPortal
                 {
                     // Copy, not move, so the legacy file stays where it was.
                     File.Copy(legacyConfigPath, newConfigPath);
+                    // Config was read at construction, before the copy existed; read it again so
+                    // the copied values are the ones bound.
+                    Config.Reload();
                     Log.LogInfo($"Migrated legacy configuration from '{legacyConfigPath}' to '{newConfigPath}'.");
                 }
             }

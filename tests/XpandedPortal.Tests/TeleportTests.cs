@@ -24,6 +24,7 @@ namespace XpandedPortal.Tests
             TeleportWorld to = World.PlacePortal(false, 2000f, 0f, "t");
             World.PlacePortal(false, 150f, 0f, "other");
             Game.instance.ConnectPortals();
+            AssertRefused(World.PlacePortal(false, -1000f, 0f, "alone"), "The portal is not connected");
 
             ModConfig.EnablePasswordSystem.Value = true;
             SetPassword(from, "x");

@@ -60,6 +60,9 @@ namespace ValleRex.XpandedPortal
                 if (System.IO.File.Exists(legacyCfg) && !System.IO.File.Exists(newCfg))
                 {
                     System.IO.File.Copy(legacyCfg, newCfg);
+                    // Config was read at construction, before the copy existed; read it again so
+                    // the copied values are the ones bound.
+                    Config.Reload();
                     Log.LogInfo($"Migrated legacy configuration from '{legacyCfg}' to '{newCfg}'.");
                 }
             }

@@ -74,17 +74,21 @@ namespace BepInEx
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
         private ManualLogSource m_logger;
-        private ConfigFile m_config;
+
+        protected BaseUnityPlugin()
+        {
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, Metadata.GUID + ".cfg"), false);
+        }
 
         public BepInPlugin Metadata => GetType().GetCustomAttribute<BepInPlugin>();
 
         protected ManualLogSource Logger => m_logger ??= new ManualLogSource(Metadata.Name);
 
         /// <summary>
-        /// The settings file &lt;ConfigPath&gt;/&lt;GUID&gt;.cfg, opened on first use, so that a file
-        /// the plugin puts in place at the start of Awake is the one read.
+        /// The settings file &lt;ConfigPath&gt;/&lt;GUID&gt;.cfg, opened (and read, if it exists) when
+        /// the plugin is constructed, before its Awake runs.
         /// </summary>
-        public ConfigFile Config => m_config ??= new ConfigFile(Path.Combine(Paths.ConfigPath, Metadata.GUID + ".cfg"), true);
+        public ConfigFile Config { get; }
     }
 }
 

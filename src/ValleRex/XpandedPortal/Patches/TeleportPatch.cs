@@ -630,10 +630,12 @@ namespace ValleRex.XpandedPortal.Patches
 
         [HarmonyPatch(typeof(Humanoid), "IsTeleportable")]
         [HarmonyPrefix]
-        private static void PrefixIsTeleportable(ref bool allowAllItems)
+        private static void PrefixIsTeleportable(ref bool allowAllItems, out bool __state)
         {
             // The call's allowAllItems flag is passed in as the stone-portal flag. Setting it to
-            // true when the tier is Unrestricted makes the original skip its own item check.
+            // true when the tier is Unrestricted makes the original skip its own item check; the
+            // flag as passed in goes to the postfix in __state.
+            __state = allowAllItems;
             if (ModConfig.ModEnabled.Value && ModConfig.GetRestrictionTier(allowAllItems) == ItemRestrictionTier.Unrestricted)
             {
                 allowAllItems = true;
@@ -642,7 +644,7 @@ namespace ValleRex.XpandedPortal.Patches
 
         [HarmonyPatch(typeof(Humanoid), "IsTeleportable")]
         [HarmonyPostfix]
-        private static void PostfixIsTeleportable(Humanoid __instance, bool allowAllItems, ref bool __result)
+        private static void PostfixIsTeleportable(Humanoid __instance, bool __state, ref bool __result)
         {
             if (!ModConfig.ModEnabled.Value)
             {
@@ -653,13 +655,13 @@ namespace ValleRex.XpandedPortal.Patches
             // portal is used.
             if (__instance is Player player)
             {
-                if (IsOverWeightLimit(player, allowAllItems, out _, out _))
+                if (IsOverWeightLimit(player, __state, out _, out _))
                 {
                     __result = false;
                     return;
                 }
 
-                if (!CanTeleportItems(player, allowAllItems, out _))
+                if (!CanTeleportItems(player, __state, out _))
                 {
                     __result = false;
                     return;
@@ -677,8 +679,10 @@ namespace ValleRex.XpandedPortal.Patches
 
         [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
         [HarmonyPrefix]
-        private static bool OnTeleportPrefix(TeleportWorld __instance, Player player)
+        private static bool OnTeleportPrefix(TeleportWorld __instance, Player player, out float __state)
         {
+            // The energy taken here, handed to the postfix so it can give it back.
+            __state = 0f;
             if (!ModConfig.ModEnabled.Value)
             {
                 return true;
@@ -786,6 +790,7 @@ namespace ValleRex.XpandedPortal.Patches
                         // is consumed and a deficit of 20 is passed on.
                         float deficit = cost - energyAvailable;
                         EnergyManager.ConsumeEnergy(__instance, energyAvailable, out _);
+                        __state = energyAvailable;
                         overdraftSickness = EnergyManager.CalculateOverdraftExtraSickness(deficit);
                         if (ModConfig.LogPortalTeleports.Value)
                         {
@@ -796,6 +801,7 @@ namespace ValleRex.XpandedPortal.Patches
                 else
                 {
                     EnergyManager.ConsumeEnergy(__instance, cost, out float remainingEnergy);
+                    __state = cost;
                     if (ModConfig.LogPortalTeleports.Value)
                     {
                         global::XpandedPortal.XpandedPortalPlugin.Log.LogInfo($"Portal [{__instance.GetText()}] consumed {cost:F1} energy ({costReason}). Remaining: {remainingEnergy:F1}/{maxEnergy:F1}");
@@ -832,12 +838,16 @@ namespace ValleRex.XpandedPortal.Patches
 
         [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
         [HarmonyPostfix]
-        private static void OnTeleportPostfix(TeleportWorld __instance, Player player)
+        private static void OnTeleportPostfix(TeleportWorld __instance, Player player, float __state)
         {
-            // If the teleport did not start, remove pending sickness
+            // If the teleport did not start, remove pending sickness and refund the energy taken
             if (player != null && !player.IsTeleporting())
             {
                 TeleportSicknessManager.ClearPendingSickness(player);
+                if (__state > 0f)
+                {
+                    EnergyManager.ConsumeEnergy(__instance, -__state, out _);
+                }
             }
         }
 
