@@ -211,7 +211,7 @@ public static class ModConfig
         // within its bounds, as for every ranged entry below.
         PortalLoadTime = Bind(config, "01 - General", "General", "PortalLoadTime", 8.0f,
             "Portal teleport load / transition screen duration in seconds. Vanilla default is 8.0 seconds.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 30f));
+            Order: 90, new AcceptableValueRange<float>(0f, 30f));
 
         // --- 02 - Portal UI ---
         EnableTargetSelectionUI = Bind(config, "02 - Portal UI", "Portal UI", "EnableTargetSelectionUI", true,
@@ -231,7 +231,7 @@ public static class ModConfig
         // per its description.
         MinDistanceBetweenPortals = Bind(config, "03 - Portal Proximity", "Portal Proximity", "MinDistanceBetweenPortals", 400.0f,
             "Minimum distance (in meters) required between any two portals in the world.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2000f));
+            Order: 90, new AcceptableValueRange<float>(0f, 2000f));
 
         // --- 04 - Item Restrictions ---
         ItemRestrictionTierConfig = Bind(config, "04 - Item Restrictions", "Item Restrictions", "RestrictionTier", ItemRestrictionTier.Vanilla,
@@ -261,13 +261,13 @@ public static class ModConfig
 
         MaxPortalWeight = Bind(config, "05 - Weight Limit", "Weight Limit", "MaxPortalWeight", 300f,
             "Maximum player inventory weight allowed to use wood portals.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2000f));
+            Order: 90, new AcceptableValueRange<float>(0f, 2000f));
 
         // The stone default of 600 is twice the wood default of 300, and both share the 0 to 2000
         // range.
         StoneMaxPortalWeight = Bind(config, "05 - Weight Limit", "Weight Limit", "StoneMaxPortalWeight", 600f,
             "Maximum player inventory weight allowed to use Stone Portals.",
-            Order: 85, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2000f));
+            Order: 85, new AcceptableValueRange<float>(0f, 2000f));
 
         ShowHoverWeightWarning = Bind(config, "05 - Weight Limit", "Weight Limit", "ShowHoverWeightWarning", true,
             "If true, displays a warning in the portal hover text when carrying too much weight.",
@@ -282,11 +282,11 @@ public static class ModConfig
         // to 2000.
         MaxPortalDistance = Bind(config, "06 - Distance Limit", "Distance Limit", "MaxPortalDistance", 2000f,
             "Maximum distance (in meters) allowed between connected wood portals.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(50f, 20000f));
+            Order: 90, new AcceptableValueRange<float>(50f, 20000f));
 
         StoneMaxPortalDistance = Bind(config, "06 - Distance Limit", "Distance Limit", "StoneMaxPortalDistance", 4000f,
             "Maximum distance (in meters) allowed between connected Stone Portals.",
-            Order: 85, new global::BepInEx.Configuration.AcceptableValueRange<float>(50f, 20000f));
+            Order: 85, new AcceptableValueRange<float>(50f, 20000f));
 
         EnableMinDistanceLimit = Bind(config, "06 - Distance Limit", "Distance Limit", "EnableMinDistanceLimit", false,
             "If true, portals also require a minimum distance between them to activate.",
@@ -294,11 +294,11 @@ public static class ModConfig
 
         MinPortalDistance = Bind(config, "06 - Distance Limit", "Distance Limit", "MinPortalDistance", 100f,
             "Minimum distance (in meters) required between connected wood portals.",
-            Order: 75, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2000f));
+            Order: 75, new AcceptableValueRange<float>(0f, 2000f));
 
         StoneMinPortalDistance = Bind(config, "06 - Distance Limit", "Distance Limit", "StoneMinPortalDistance", 100f,
             "Minimum distance (in meters) required between connected Stone Portals.",
-            Order: 70, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2000f));
+            Order: 70, new AcceptableValueRange<float>(0f, 2000f));
 
         ShowDistanceInHoverText = Bind(config, "06 - Distance Limit", "Distance Limit", "ShowDistanceInHoverText", true,
             "If true, displays the distance to the connected portal on the portal hover HUD text.",
@@ -311,35 +311,35 @@ public static class ModConfig
 
         MaxPortalEnergy = Bind(config, "07 - Energy System", "Energy System", "MaxPortalEnergy", 360f,
             "Maximum energy reserve a wood portal can store.",
-            Order: 95, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 3000f));
+            Order: 95, new AcceptableValueRange<float>(0f, 3000f));
 
         // The stone reserve defaults to 1080, three times the wood default of 360, within the same
         // 0 to 3000 range.
         StoneMaxPortalEnergy = Bind(config, "07 - Energy System", "Energy System", "StoneMaxPortalEnergy", 1080f,
             "Maximum energy reserve a Stone Portal can store.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 3000f));
+            Order: 90, new AcceptableValueRange<float>(0f, 3000f));
 
         EnergyRechargeRate = Bind(config, "07 - Energy System", "Energy System", "EnergyRechargeRate", 0.1f,
             "Rate at which wood portal energy recharges per second.",
-            Order: 85, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 50f));
+            Order: 85, new AcceptableValueRange<float>(0f, 50f));
 
         StoneEnergyRechargeRate = Bind(config, "07 - Energy System", "Energy System", "StoneEnergyRechargeRate", 0.2f,
             "Rate at which Stone Portal energy recharges per second.",
-            Order: 80, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 50f));
+            Order: 80, new AcceptableValueRange<float>(0f, 50f));
 
         // A percentage from 0 to 100, not a fraction. At the default of 0 a new portal starts
         // empty, and with the wood maximum of 360 a value of 50 would correspond to 180 energy.
         StartingEnergyPercentage = Bind(config, "07 - Energy System", "Energy System", "StartingEnergyPercentage", 0f,
             "Starting energy percentage (0-100%) when a portal is newly placed or first discovered. Defaults to 0%.",
-            Order: 75, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 75, new AcceptableValueRange<float>(0f, 100f));
 
         BaseTeleportCost = Bind(config, "07 - Energy System", "Energy System", "BaseTeleportCost", 50f,
             "Base fixed energy cost deducted per wood portal teleport.",
-            Order: 70, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 500f));
+            Order: 70, new AcceptableValueRange<float>(0f, 500f));
 
         StoneBaseTeleportCost = Bind(config, "07 - Energy System", "Energy System", "StoneBaseTeleportCost", 50f,
             "Base fixed energy cost deducted per teleport on Stone Portals.",
-            Order: 65, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 500f));
+            Order: 65, new AcceptableValueRange<float>(0f, 500f));
 
         EnableWeightCostScaling = Bind(config, "07 - Energy System", "Energy System", "EnableWeightCostScaling", true,
             "If true, player inventory carry weight adds additional energy cost to the teleport.",
@@ -366,17 +366,17 @@ public static class ModConfig
         // Ranged 0 to 300 seconds; the 30 s default pairs with the discount switch above.
         GroupConduitWindowSeconds = Bind(config, "07 - Energy System", "Energy System", "GroupConduitWindowSeconds", 30f,
             "Duration in seconds after a player teleports that the destination conduit remains active for subsequent players. Defaults to 30 seconds.",
-            Order: 54, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 300f));
+            Order: 54, new AcceptableValueRange<float>(0f, 300f));
 
         // Wood and stone weight factors both default to 0.1. Carrying 200 weight would then add 20
         // energy, per the description.
         WeightCostFactor = Bind(config, "07 - Energy System", "Energy System", "WeightCostFactor", 0.1f,
             "Additional energy cost per unit of inventory weight carried on wood portals.",
-            Order: 53, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2f));
+            Order: 53, new AcceptableValueRange<float>(0f, 2f));
 
         StoneWeightCostFactor = Bind(config, "07 - Energy System", "Energy System", "StoneWeightCostFactor", 0.1f,
             "Additional energy cost per unit of inventory weight carried on Stone Portals.",
-            Order: 50, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 2f));
+            Order: 50, new AcceptableValueRange<float>(0f, 2f));
 
         EnableOreCostScaling = Bind(config, "07 - Energy System", "Energy System", "EnableOreCostScaling", true,
             "If true, carrying non-teleportable items (ores/metals) adds an additional energy surcharge per weight unit.",
@@ -387,11 +387,11 @@ public static class ModConfig
         // energy.
         OreCostFactor = Bind(config, "07 - Energy System", "Energy System", "OreCostFactor", 0.9f,
             "Extra energy cost per unit of non-teleportable ore/metal weight in inventory for wood portals.",
-            Order: 40, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 5f));
+            Order: 40, new AcceptableValueRange<float>(0f, 5f));
 
         StoneOreCostFactor = Bind(config, "07 - Energy System", "Energy System", "StoneOreCostFactor", 0f,
             "Extra energy cost per unit of non-teleportable ore/metal weight on Stone Portals.",
-            Order: 35, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 5f));
+            Order: 35, new AcceptableValueRange<float>(0f, 5f));
 
         EnableDistanceCostScaling = Bind(config, "07 - Energy System", "Energy System", "EnableDistanceCostScaling", true,
             "If true, scales the teleport energy cost based on the distance between portals.",
@@ -401,25 +401,25 @@ public static class ModConfig
         // a multiplier of 4^1.5 = 8. The stone exponent of 1.0 gives 4 for the same distance.
         DistanceCostBase = Bind(config, "07 - Energy System", "Energy System", "DistanceCostBase", 1000f,
             "Base distance (in meters) for cost scaling on wood portals: mult(dist) = (dist / base)^exponent.",
-            Order: 25, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 20000f));
+            Order: 25, new AcceptableValueRange<float>(0f, 20000f));
 
         StoneDistanceCostBase = Bind(config, "07 - Energy System", "Energy System", "StoneDistanceCostBase", 1000f,
             "Base distance (in meters) for cost scaling on Stone Portals.",
-            Order: 22, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 20000f));
+            Order: 22, new AcceptableValueRange<float>(0f, 20000f));
 
         DistanceCostExponent = Bind(config, "07 - Energy System", "Energy System", "DistanceCostExponent", 1.5f,
             "Exponent for distance multiplier formula on wood portals: mult(dist) = (dist / base)^exponent.",
-            Order: 20, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 4f));
+            Order: 20, new AcceptableValueRange<float>(0f, 4f));
 
         StoneDistanceCostExponent = Bind(config, "07 - Energy System", "Energy System", "StoneDistanceCostExponent", 1.0f,
             "Exponent for distance multiplier formula on Stone Portals.",
-            Order: 18, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 4f));
+            Order: 18, new AcceptableValueRange<float>(0f, 4f));
 
         // A floor for short jumps. With the wood defaults, 200 m gives 0.2^1.5 ≈ 0.089, which this
         // 0.25 floor would lift to 0.25.
         MinDistanceCostMultiplier = Bind(config, "07 - Energy System", "Energy System", "MinDistanceCostMultiplier", 0.25f,
             "Minimum floor for the distance cost multiplier. Defaults to 0.25.",
-            Order: 15, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 10f));
+            Order: 15, new AcceptableValueRange<float>(0f, 10f));
 
         // The default of RefuseTeleport makes DeactivateVortexWhenInsufficientEnergy true unless a
         // user changes this setting.
@@ -431,7 +431,7 @@ public static class ModConfig
 
         OverdraftSicknessSecondsPerEnergy = Bind(config, "07 - Energy System", "Energy System", "OverdraftSicknessSecondsPerEnergy", 10.0f,
             "Additional Teleportation Sickness seconds added per point of energy deficit when overdrafting.",
-            Order: 10, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 120f));
+            Order: 10, new AcceptableValueRange<float>(0f, 120f));
 
         // This and the hover-text switches pass isAdminOnly: false. They only change local
         // display, unlike the gameplay rules, which keep the default of true.
@@ -456,51 +456,51 @@ public static class ModConfig
         // give 180 × (4000/1000)^0.5 = 360 s for a 4000 m jump. The stone base of 120 gives 240 s.
         SicknessBaseDuration = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessBaseDuration", 180f,
             "Base debuff duration (in seconds) at base distance for wood portals: duration(dist) = base_duration * (dist / base_dist)^exponent.",
-            Order: 90, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 600f));
+            Order: 90, new AcceptableValueRange<float>(0f, 600f));
 
         StoneSicknessBaseDuration = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "StoneSicknessBaseDuration", 120f,
             "Base debuff duration (in seconds) at base distance for Stone Portals.",
-            Order: 85, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 600f));
+            Order: 85, new AcceptableValueRange<float>(0f, 600f));
 
         SicknessBaseDistance = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessBaseDistance", 1000f,
             "Base distance (in meters) for sickness duration scaling.",
-            Order: 80, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 20000f));
+            Order: 80, new AcceptableValueRange<float>(0f, 20000f));
 
         SicknessDurationExponent = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessDurationExponent", 0.5f,
             "Exponent for sickness duration scaling: duration(dist) = base_duration * (dist / base_dist)^exponent.",
-            Order: 75, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 5f));
+            Order: 75, new AcceptableValueRange<float>(0f, 5f));
 
         // Entered as a percentage from 0 to 100 of maximum durability. The default of 10 would
         // take 100 points from an item with 1000 maximum durability.
         SicknessDurabilityLossPercent = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessDurabilityLossPercent", 10.0f,
             "Instant percentage of max durability damage dealt to all carried and equipped gear upon wood portal jump.",
-            Order: 70, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 70, new AcceptableValueRange<float>(0f, 100f));
 
         StoneSicknessDurabilityLossPercent = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "StoneSicknessDurabilityLossPercent", 10.0f,
             "Instant percentage of max durability damage dealt to carried and equipped gear upon teleporting through a Stone Portal.",
-            Order: 65, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 65, new AcceptableValueRange<float>(0f, 100f));
 
         SicknessCarryWeightReduction = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessCarryWeightReduction", 100f,
             "Absolute reduction to maximum carrying capacity while debuffed.",
-            Order: 60, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 300f));
+            Order: 60, new AcceptableValueRange<float>(0f, 300f));
 
         // The regen and speed entries are percentages of normal, where 100 means no penalty. The
         // carry-weight entry above is an absolute amount instead.
         SicknessMovementSpeed = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessMovementSpeed", 85f,
             "Movement speed percentage while debuffed (0 = immobile, 100 = normal speed, 90 = 90% speed).",
-            Order: 50, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 50, new AcceptableValueRange<float>(0f, 100f));
 
         SicknessHealthRegen = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessHealthRegen", 60f,
             "Health regeneration percentage while debuffed (0 = no regen, 100 = normal regen, 50 = 50% regen).",
-            Order: 40, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 40, new AcceptableValueRange<float>(0f, 100f));
 
         SicknessStaminaRegen = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessStaminaRegen", 60f,
             "Stamina regeneration percentage while debuffed (0 = no regen, 100 = normal regen, 50 = 50% regen).",
-            Order: 30, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 30, new AcceptableValueRange<float>(0f, 100f));
 
         SicknessEitrRegen = Bind(config, "08 - Teleportation Sickness", "Teleportation Sickness", "SicknessEitrRegen", 60f,
             "Eitr regeneration percentage while debuffed (0 = no regen, 100 = normal regen, 50 = 50% regen).",
-            Order: 20, new global::BepInEx.Configuration.AcceptableValueRange<float>(0f, 100f));
+            Order: 20, new AcceptableValueRange<float>(0f, 100f));
 
         // --- 09 - Debug ---
         LogPortalTeleports = Bind(config, "09 - Debug", "Debug", "LogPortalTeleports", false,
