@@ -75,7 +75,7 @@ namespace ValleRex.XpandedPortal.Patches
         // Legacy fallback
         public static bool IsOverWeightLimit(Player player, out float currentWeight, out float maxWeight)
         {
-            return IsOverWeightLimit(player, (TeleportWorld)null, out currentWeight, out maxWeight);
+            return IsOverWeightLimit(player, null, out currentWeight, out maxWeight);
         }
 
         public static bool CanTeleportItems(Player player, TeleportWorld portal, out string rejectionReason)
@@ -298,14 +298,14 @@ namespace ValleRex.XpandedPortal.Patches
             // reports no mismatch.
             if (targetZDO == null) return false;
 
-            string targetPassword = targetZDO.GetString("PortalTweaks_Password", string.Empty);
+            string targetPassword = targetZDO.GetString(PortalDataManager.KeyPassword, string.Empty);
 
             // In target-selection mode, the source's outbound password is checked against the
             // target's own password. Otherwise the two portals' stored passwords must be
             // identical.
             if (ModConfig.EnableTargetSelectionUI.Value)
             {
-                string outboundPassword = zdo.GetString("PortalTweaks_OutboundPassword", string.Empty);
+                string outboundPassword = zdo.GetString(PortalDataManager.KeyOutboundPassword, string.Empty);
                 if (!PortalDataManager.ValidatePasswordMatch(targetPassword, outboundPassword, out reason))
                 {
                     return true;
@@ -313,7 +313,7 @@ namespace ValleRex.XpandedPortal.Patches
             }
             else
             {
-                string sourcePassword = zdo.GetString("PortalTweaks_Password", string.Empty);
+                string sourcePassword = zdo.GetString(PortalDataManager.KeyPassword, string.Empty);
                 if (sourcePassword != targetPassword)
                 {
                     reason = "Password mismatch between paired portals";
@@ -558,8 +558,8 @@ namespace ValleRex.XpandedPortal.Patches
                     // The cost is worked out for the local player, so what one player sees depends
                     // on their own load.
                     float cost = EnergyManager.CalculateTeleportCost(Player.m_localPlayer, __instance, out _, out _);
-                    // The vortex is hidden while energy is short even when overdraft is allowed,
-                    // so its look does not always match whether travel is possible.
+                    // This runs only under RefuseTeleport; with overdraft allowed the vortex stays
+                    // shown.
                     if (currentEnergy < cost)
                     {
                         if (__instance.m_target_found != null)
@@ -587,7 +587,7 @@ namespace ValleRex.XpandedPortal.Patches
 
             // An active conduit discount shows the portal at full brightness in the conduit
             // colour, whatever energy it holds.
-            bool isConduit = EnergyManager.IsConduitDiscountActive(__instance, Player.m_localPlayer, out float discountRatio);
+            bool isConduit = EnergyManager.IsConduitDiscountActive(__instance, Player.m_localPlayer, out _);
 
             if (ModConfig.ScalePortalVfxWithEnergy.Value)
             {
@@ -749,13 +749,12 @@ namespace ValleRex.XpandedPortal.Patches
                 return false;
             }
 
-            // 2) Consume portal energy budget
+            // Consume portal energy budget
             float overdraftSickness = 0f;
             // Energy is only spent when travel goes ahead.
             if (ModConfig.EnableEnergySystem.Value)
             {
-                float energyAvailable, maxEnergy, rechargeRate;
-                EnergyManager.GetCurrentEnergy(__instance, out energyAvailable, out maxEnergy, out rechargeRate);
+                EnergyManager.GetCurrentEnergy(__instance, out float energyAvailable, out float maxEnergy, out float rechargeRate);
                 float cost = EnergyManager.CalculateTeleportCost(player, __instance, out _, out string costReason);
 
                 if (energyAvailable < cost)
@@ -812,14 +811,14 @@ namespace ValleRex.XpandedPortal.Patches
                 EnergyManager.RecordConduitTravel(__instance, player);
             }
 
-            // 3) Log the teleport
+            // Log the teleport
             if (ModConfig.LogPortalTeleports.Value && player != null)
             {
                 string tag = __instance.GetText();
                 global::XpandedPortal.XpandedPortalPlugin.Log.LogInfo("Player '" + player.GetPlayerName() + "' teleporting via portal [Tag: '" + tag + "']");
             }
 
-            // 4) Schedule teleportation sickness on arrival
+            // Schedule teleportation sickness on arrival
             if (ModConfig.EnableTeleportSickness.Value || overdraftSickness > 0f)
             {
                 if (player != null)
