@@ -33,10 +33,10 @@ namespace ValleRex.XpandedPortal.Energy
                 return false;
             }
 
-            long startTimeTicks = zdo.GetLong(Data.PortalDataManager.KeyEnergyTime, 0L);
+            long lastTimeBits = zdo.GetLong(Data.PortalDataManager.KeyEnergyTime, 0L);
             double currentTimeSeconds = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
 
-            if (startTimeTicks == 0L)
+            if (lastTimeBits == 0L)
             {
                 // Initialize portal energy based on starting configuration
                 float startPercent = Mathf.Clamp(ModConfig.StartingEnergyPercentage.Value, 0f, 100f) / 100f;
@@ -52,7 +52,7 @@ namespace ValleRex.XpandedPortal.Energy
                 return true;
             }
 
-            double lastTimeSeconds = BitConverter.Int64BitsToDouble(startTimeTicks);
+            double lastTimeSeconds = BitConverter.Int64BitsToDouble(lastTimeBits);
             float storedEnergy = zdo.GetFloat(Data.PortalDataManager.KeyEnergy, 0f);
             double elapsed = currentTimeSeconds - lastTimeSeconds;
             if (elapsed < 0)
@@ -223,11 +223,10 @@ namespace ValleRex.XpandedPortal.Energy
         public static float CalculateTeleportCost(Player player, TeleportWorld portal, out float totalCost, out string costBreakdown, float? overrideDistance = null)
         {
             float baseCost = ModConfig.GetBaseCost(portal);
-            float conduitSeconds;
 
             // A portal remembers which player recently travelled through it to the same target.
             // Another player following within the window pays no base cost.
-            if (IsConduitDiscountActive(portal, player, out conduitSeconds))
+            if (IsConduitDiscountActive(portal, player, out _))
             {
                 baseCost = 0f;
             }
@@ -241,9 +240,9 @@ namespace ValleRex.XpandedPortal.Energy
             {
                 if (ModConfig.EnableWeightCostScaling.Value)
                 {
-                    float packWeight = CalculateChargeableWeight(player.GetInventory()) * ModConfig.GetWeightCostFactor(portal);
-                    calculatedCost += packWeight;
-                    if (packWeight > 0.01f) breakdownParts.Add($"Weight: +{packWeight:F0}");
+                    float weightCost = CalculateChargeableWeight(player.GetInventory()) * ModConfig.GetWeightCostFactor(portal);
+                    calculatedCost += weightCost;
+                    if (weightCost > 0.01f) breakdownParts.Add($"Weight: +{weightCost:F0}");
                 }
 
                 if (ModConfig.EnableOreCostScaling.Value)
@@ -342,7 +341,7 @@ namespace ValleRex.XpandedPortal.Energy
 
             double currentTimeSeconds = ZNet.instance != null ? ZNet.instance.GetTimeSeconds() : Time.time;
             zdo.Set(Data.PortalDataManager.KeyEnergy, remainingEnergy);
-            zdo.Set(Data.PortalDataManager.KeyEnergyTime, System.BitConverter.DoubleToInt64Bits(currentTimeSeconds));
+            zdo.Set(Data.PortalDataManager.KeyEnergyTime, BitConverter.DoubleToInt64Bits(currentTimeSeconds));
         }
 
         public static float GetRechargeTimeRemaining(float currentEnergy, float targetCost, float rechargeRate)
@@ -358,8 +357,7 @@ namespace ValleRex.XpandedPortal.Energy
         public static string GetExceedsCapacityReason(Player player, TeleportWorld portal, float maxEnergy, float? overrideDistance = null)
         {
             float baseCost = ModConfig.GetBaseCost(portal);
-            float conduitSeconds;
-            if (IsConduitDiscountActive(portal, player, out conduitSeconds))
+            if (IsConduitDiscountActive(portal, player, out _))
             {
                 baseCost = 0f;
             }

@@ -625,7 +625,7 @@ namespace ValleRex.XpandedPortal.UI
                 if (EnergyManager.GetCurrentEnergy(_currentPortal, out float current, out float max, out float regen))
                 {
                     var player = Player.m_localPlayer;
-                    float cost = EnergyManager.CalculateTeleportCost(player, _currentPortal, out float remainingCap, out string breakdownText, totalDist);
+                    float cost = EnergyManager.CalculateTeleportCost(player, _currentPortal, out _, out string breakdownText, totalDist);
 
                     // Energy results only set text here; a shortfall never disables Save.
                     if (current >= cost)
