@@ -63,7 +63,7 @@ namespace XpandedPortal
             try
             {
                 string legacyConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, "com.user.xpandedportal.cfg");
-                string newConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, "com.vallerex.xpandedportal.cfg");
+                string newConfigPath = Path.Combine(BepInEx.Paths.ConfigPath, $"{ModGuid}.cfg");
 
                 if (File.Exists(legacyConfigPath) && !File.Exists(newConfigPath))
                 {
